@@ -1,12 +1,15 @@
 // Stand-in for the central API the program talks to (see README): the sign-in token (Api/token), the
 // SignalR 2 hub MyHubApi over long polling (Api/signalr), the print-server API (Api/api/Printserver/...,
-// and the same methods as form posts), plus stand-in printers that keep each job's bytes. Its data
+// and the same methods as form posts), plus stand-in printers that keep each job's bytes, and the tax
+// authority's MDF-e services on HTTPS port 443 (Sefaz.cs). Its data
 // lives in one SQLite database made anew at each start from dados.sql. It listens on 127.0.0.1 only.
 // Control routes for tests and users: stub/impressao, stub/impressoes/{impressora},
 // stub/manifesto/{operacao}, stub/retornos.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
@@ -65,7 +68,25 @@ foreach (var impressora in Consulta("SELECT nome, porta FROM impressoras"))
 }
 
 var builder = WebApplication.CreateBuilder(args);
-builder.WebHost.UseUrls("http://127.0.0.1:5080");
+var ac = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(pasta, "ca.crt"));
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.Listen(IPAddress.Loopback, 5080);
+    // The tax authority's services: HTTPS with the client's certificate, which must come from the test CA.
+    kestrel.Listen(IPAddress.Loopback, 443, porta => porta.UseHttps(new HttpsConnectionAdapterOptions
+    {
+        ServerCertificate = X509Certificate2.CreateFromPemFile(Path.Combine(pasta, "servidor.crt"), Path.Combine(pasta, "servidor.key")),
+        ClientCertificateMode = ClientCertificateMode.RequireCertificate,
+        ClientCertificateValidation = (certificado, cadeia, erros) =>
+        {
+            var validacao = new X509Chain();
+            validacao.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            validacao.ChainPolicy.CustomTrustStore.Add(ac);
+            validacao.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            return validacao.Build(certificado);
+        }
+    }));
+});
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 var app = builder.Build();
 var tokens = new ConcurrentDictionary<string, string>();
@@ -194,6 +215,9 @@ app.MapPost("/{metodo}", async (HttpRequest req, string metodo) =>
     return Executa(metodo, envio);
 });
 
+var sefaz = new Sefaz();
+app.MapPost("/ws/{pasta}/{servico}.asmx", (HttpContext ctx, string servico) => sefaz.Atende(ctx, servico));
+
 // Control routes.
 app.MapPost("/stub/impressao", (JsonObject job) => Consulta(
     "INSERT INTO impressoes (idPrintServer, nome, impressora, cpp, lpp, arquivo) VALUES (@IdPrintServer, @Nome, @Impressora, @Cpp, @Lpp, @Arquivo) RETURNING id",
@@ -222,7 +246,12 @@ class Hub
 
     public Conexao Procura(string token) => token != null && conexoes.TryGetValue(token, out var c) ? c : null;
 
-    public void Remove(Conexao conexao) => conexoes.TryRemove(conexao.Token, out _);
+    /// <summary>Drops the connection and ends its pending poll at once.</summary>
+    public void Remove(Conexao conexao)
+    {
+        conexoes.TryRemove(conexao.Token, out _);
+        conexao.Adiciona(null);
+    }
 
     public void Registra(string metodo, JsonNode argumentos) =>
         Retornos.Enqueue(new JsonObject { ["Metodo"] = metodo, ["Argumentos"] = argumentos.DeepClone() });
@@ -261,7 +290,8 @@ class Conexao
         }
         var mensagens = new JsonArray();
         while (pendentes.TryDequeue(out var mensagem))
-            mensagens.Add(mensagem);
+            if (mensagem != null)
+                mensagens.Add(mensagem);
         if (mensagens.Count > 0)
             Interlocked.Increment(ref Cursor);
         return new JsonObject { ["C"] = Cursor.ToString(), ["M"] = mensagens };

@@ -10,6 +10,7 @@ namespace CertServer.ReferenciaServico {
         mdfeRecepcaoLoteResponse mdfeRecepcaoLote(mdfeRecepcaoLoteRequest request);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://www.portalfiscal.inf.br/mdfe/wsdl/MDFeRecepcao/mdfeRecepcaoLote", ReplyAction="*")]
+        [System.ServiceModel.XmlSerializerFormatAttribute(SupportFaults=true)]
         System.Threading.Tasks.Task<mdfeRecepcaoLoteResponse> mdfeRecepcaoLoteAsync(mdfeRecepcaoLoteRequest request);
     }
     
