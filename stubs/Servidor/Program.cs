@@ -4,7 +4,7 @@
 // authority's MDF-e services on HTTPS port 443 (Sefaz.cs). Its data
 // lives in one SQLite database made anew at each start from dados.sql. It listens on 127.0.0.1 only.
 // Control routes for tests and users: stub/impressao, stub/impressoes/{impressora},
-// stub/manifesto/{operacao}, stub/retornos.
+// stub/manifesto/{operacao} (a sample manifest from amostras/ when the body is empty), stub/retornos.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -225,11 +225,33 @@ app.MapPost("/stub/impressao", (JsonObject job) => Consulta(
 app.MapGet("/stub/impressao/{id}", (long id) => Consulta("SELECT * FROM impressoes WHERE id = @id", new Dictionary<string, object> { ["id"] = id }).FirstOrDefault());
 app.MapGet("/stub/impressoes/{impressora}", (string impressora) =>
     impressoes.TryGetValue(impressora, out var fila) ? Results.Json(fila.Select(Convert.ToBase64String)) : Results.NotFound());
-app.MapPost("/stub/manifesto/{operacao}", (string operacao, JsonObject manifesto) =>
-    new { Clientes = hub.Envia(operacao, manifesto) });
+// With no body, the manifest is built from the samples in amostras/ (the MDF-e, its cancel and its close).
+var idManifesto = 0;
+app.MapPost("/stub/manifesto/{operacao}", async (HttpRequest req, string operacao) =>
+{
+    var corpo = await new StreamReader(req.Body).ReadToEndAsync();
+    var manifesto = corpo.Length > 0 ? (JsonObject)JsonNode.Parse(corpo) : Amostra(operacao, Interlocked.Increment(ref idManifesto));
+    return new { Clientes = hub.Envia(operacao, manifesto), Manifesto = manifesto };
+});
 app.MapGet("/stub/retornos", () => hub.Retornos);
 
 app.Run();
+
+static JsonObject Amostra(string operacao, int id)
+{
+    const string chave = "43261212345678000190580010000000011123456782";
+    var (arquivo, idAssinado) = operacao switch
+    {
+        "CancelaManifesto" => ("cancelamento.xml", "ID110111" + chave + "01"),
+        "EncerraManifesto" => ("encerramento.xml", "ID110112" + chave + "01"),
+        _ => ("mdfe.xml", "MDFe" + chave)
+    };
+    return new JsonObject
+    {
+        ["IdManifesto"] = id, ["xmlManifesto"] = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "amostras", arquivo)),
+        ["chave"] = idAssinado, ["versao"] = "3.00", ["UfEnvio"] = 43, ["TipoAmbiente"] = 2, ["NomeCertificado"] = "EMPRESA TESTE:12345678000190"
+    };
+}
 
 /// <summary>The hub MyHubApi: its long-polling connections and what the clients sent back.</summary>
 class Hub
