@@ -1,7 +1,6 @@
 // Stand-in for the DevExpress PDF viewer (not served by any registry): it keeps the loaded PDF and
 // hands it unchanged to the CUPS queue of the settings' printer ("lp -d NAME -o raw").
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using DevExpress.Pdf;
@@ -28,22 +27,7 @@ namespace DevExpress.XtraPdfViewer
         {
             if (documento == null)
                 throw new InvalidOperationException("Nenhum documento carregado.");
-            string impressora = settings.Settings.PrinterName;
-            var info = new ProcessStartInfo("lp", (string.IsNullOrEmpty(impressora) ? "" : "-d \"" + impressora + "\" ") + "-o raw")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardError = true
-            };
-            using (var lp = Process.Start(info))
-            {
-                lp.StandardInput.BaseStream.Write(documento, 0, documento.Length);
-                lp.StandardInput.Close();
-                string erro = lp.StandardError.ReadToEnd();
-                lp.WaitForExit();
-                if (lp.ExitCode != 0)
-                    throw new InvalidOperationException("Falha ao imprimir em " + impressora + ": " + erro);
-            }
+            Stubs.Cups.Imprime(settings.Settings.PrinterName, documento);
         }
 
         public void CloseDocument()

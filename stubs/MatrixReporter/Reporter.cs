@@ -1,7 +1,6 @@
 // Stand-in for the MatrixReporter library (not served by any registry): it gathers the text of a job
 // and hands its bytes unchanged to the CUPS queue named by Output ("lp -d NAME -o raw").
 using System;
-using System.Diagnostics;
 using System.Text;
 
 namespace MatrixReporter
@@ -37,21 +36,7 @@ namespace MatrixReporter
                 throw new InvalidOperationException("O trabalho de impressão não foi encerrado.");
             // Latin-1 keeps each character of the text as one byte, control codes included.
             byte[] dados = Encoding.GetEncoding("ISO-8859-1").GetBytes(texto.ToString());
-            var info = new ProcessStartInfo("lp", "-d \"" + Output + "\" -o raw")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardError = true
-            };
-            using (var lp = Process.Start(info))
-            {
-                lp.StandardInput.BaseStream.Write(dados, 0, dados.Length);
-                lp.StandardInput.Close();
-                string erro = lp.StandardError.ReadToEnd();
-                lp.WaitForExit();
-                if (lp.ExitCode != 0)
-                    throw new InvalidOperationException("Falha ao imprimir em " + Output + ": " + erro);
-            }
+            Stubs.Cups.Imprime(Output, dados);
         }
     }
 }

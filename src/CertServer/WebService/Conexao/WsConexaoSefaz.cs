@@ -290,8 +290,8 @@ namespace CertServer.WebService.Conexao
 
                 loResponseStreamReader = new StreamReader(loResponseStream);
                 resp = loResponseStreamReader.ReadToEnd();
-                // Closing the response frees its connection; without it the third call waits for
-                // one of the two connections a host gets and times out.
+                // Closing the response frees its connection; without it (seen under Mono) the third
+                // call waits for one of the two connections a host gets and times out.
                 loWebResponse.Close();
                 return resp;
             }
