@@ -47,22 +47,24 @@ List<Dictionary<string, object>> Consulta(string sql, IDictionary<string, object
     return linhas;
 }
 
-// Stand-in printers: each listens on its port and keeps the bytes of every job it receives.
-var impressoes = new ConcurrentDictionary<string, ConcurrentQueue<byte[]>>();
+// Stand-in printers: each listens on its port and keeps every job it receives, byte for byte, in a file
+// of its own under impressoes/NAME/ (emptied at each start).
+var pastaImpressoes = Path.Combine(pasta, "impressoes");
+if (Directory.Exists(pastaImpressoes))
+    Directory.Delete(pastaImpressoes, true);
 foreach (var impressora in Consulta("SELECT nome, porta FROM impressoras"))
 {
-    string nome = (string)impressora["nome"];
-    var fila = impressoes.GetOrAdd(nome, _ => new ConcurrentQueue<byte[]>());
+    var pastaImpressora = Directory.CreateDirectory(Path.Combine(pastaImpressoes, (string)impressora["nome"])).FullName;
     var escuta = new TcpListener(IPAddress.Loopback, Convert.ToInt32(impressora["porta"]));
     escuta.Start();
     _ = Task.Run(async () =>
     {
-        while (true)
+        for (int n = 1; ; n++)
         {
             using var cliente = await escuta.AcceptTcpClientAsync();
             var dados = new MemoryStream();
             await cliente.GetStream().CopyToAsync(dados);
-            fila.Enqueue(dados.ToArray());
+            File.WriteAllBytes(Path.Combine(pastaImpressora, n.ToString("D6") + ".prn"), dados.ToArray());
         }
     });
 }
@@ -224,7 +226,12 @@ app.MapPost("/stub/impressao", (JsonObject job) => Consulta(
     new[] { "IdPrintServer", "Nome", "Impressora", "Cpp", "Lpp", "Arquivo" }.ToDictionary(c => c, c => Valor(job[c])))[0]);
 app.MapGet("/stub/impressao/{id}", (long id) => Consulta("SELECT * FROM impressoes WHERE id = @id", new Dictionary<string, object> { ["id"] = id }).FirstOrDefault());
 app.MapGet("/stub/impressoes/{impressora}", (string impressora) =>
-    impressoes.TryGetValue(impressora, out var fila) ? Results.Json(fila.Select(Convert.ToBase64String)) : Results.NotFound());
+{
+    var pastaImpressora = Path.Combine(pastaImpressoes, impressora);
+    return Directory.Exists(pastaImpressora)
+        ? Results.Json(Directory.GetFiles(pastaImpressora).Order().Select(arquivo => Convert.ToBase64String(File.ReadAllBytes(arquivo))))
+        : Results.NotFound();
+});
 // With no body, the manifest is built from the samples in amostras/ (the MDF-e, its cancel and its close).
 var idManifesto = 0;
 app.MapPost("/stub/manifesto/{operacao}", async (HttpRequest req, string operacao) =>

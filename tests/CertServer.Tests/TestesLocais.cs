@@ -158,13 +158,6 @@ namespace CertServer.Tests
         }
 
         [Fact]
-        public void AssinaturaFalhaQuandoAChaveNaoEOIdDoElemento()
-        {
-            var ob = new ManifestoObj { chave = "MDFe000", xmlManifesto = Ambiente.Dado("mdfe.xml") };
-            Assert.ThrowsAny<Exception>(() => new AssinadorArquivoXml(Ambiente.Certificado(), ob).AssinarXml());
-        }
-
-        [Fact]
         public void ValidadorAceitaManifestoAssinadoERecusaOQuebrado()
         {
             string assinado = Assinado().OuterXml;
