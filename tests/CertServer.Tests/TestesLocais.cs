@@ -205,6 +205,14 @@ namespace CertServer.Tests
         }
 
         [Fact]
+        public void RemoveAcentosTrocaSimbolosEDeixaSoAscii()
+        {
+            Assert.Equal("<xNome>Rua B 10o</xNome>", WsConexaoSefaz.RemoveAcentos("<xNome>Rua ß 10°´`</xNome>"));
+            // A letra acentuada vira a letra simples no Windows e "?" no Mono; nos dois casos, ASCII.
+            Assert.Matches("^P[a?]o$", WsConexaoSefaz.RemoveAcentos("Pão"));
+        }
+
+        [Fact]
         public void XmlsDeConsultaLevamVersaoAmbienteReciboEChave()
         {
             var ws = ConexaoCom(new ManifestoObj { chave = Chave });
