@@ -1,8 +1,8 @@
 // Stand-in for the central API the program talks to (see README): the sign-in token (Api/token), the
 // SignalR 2 hub MyHubApi over long polling (Api/signalr), the print-server API (Api/api/Printserver/...,
 // and the same methods as form posts), plus stand-in printers that keep each job's bytes, and the tax
-// authority's MDF-e services on HTTPS port 443 (Sefaz.cs). Its data
-// lives in one SQLite database made anew at each start from dados.sql. It listens on 127.0.0.1 only.
+// authority's MDF-e services on HTTPS port 443 (Sefaz.cs). Its data lives in one SQLite database made
+// anew at each start from dados.sql. It listens on 127.0.0.1 only.
 // Control routes for tests and users: stub/impressao, stub/impressoes/{impressora},
 // stub/manifesto/{operacao} (a sample manifest from amostras/ when the body is empty), stub/retornos.
 using System.Collections.Concurrent;
@@ -102,7 +102,7 @@ app.MapPost("/Api/token", (HttpRequest req) =>
         new Dictionary<string, object> { ["u"] = (string)form["username"], ["s"] = (string)form["password"] });
     if (form["grant_type"] != "password" || usuario.Count == 0)
         return Results.Json(new { error = "invalid_grant", error_description = "Warning: Usuário ou senha inválidos" }, statusCode: 400);
-    var token = Convert.ToBase64String(Guid.NewGuid().ToByteArray()) + Guid.NewGuid().ToString("N");
+    var token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
     tokens[token] = (string)form["username"];
     return Results.Json(new Dictionary<string, object> { ["access_token"] = token, ["token_type"] = "bearer" });
 });
