@@ -287,6 +287,9 @@ class Hub
 
     public int Envia(string metodo, JsonObject argumento)
     {
+        // A connection that has not polled within the disconnect timeout (30 s) is gone.
+        foreach (var conexao in conexoes.Values.Where(c => DateTime.UtcNow - c.UltimoContato > TimeSpan.FromSeconds(30)))
+            Remove(conexao);
         foreach (var conexao in conexoes.Values)
             conexao.Adiciona(new JsonObject { ["H"] = "MyHubApi", ["M"] = metodo, ["A"] = new JsonArray(argumento.DeepClone()) });
         return conexoes.Count;
@@ -299,6 +302,7 @@ class Conexao
     public string Id;
     public string Token;
     public int Cursor;
+    public DateTime UltimoContato = DateTime.UtcNow;
     private readonly ConcurrentQueue<JsonNode> pendentes = new();
     private readonly SemaphoreSlim sinal = new(0);
 
@@ -317,6 +321,7 @@ class Conexao
         catch (OperationCanceledException)
         {
         }
+        UltimoContato = DateTime.UtcNow;
         var mensagens = new JsonArray();
         while (pendentes.TryDequeue(out var mensagem))
             if (mensagem != null)
