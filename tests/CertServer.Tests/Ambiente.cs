@@ -25,7 +25,6 @@ namespace CertServer.Tests
 
         public static X509Certificate2 Certificado()
         {
-            Iniciar();
             return CertificadoX509.ObterCertificadoX509(new WebService.Assinatura.Certificado { Nome = NomeCertificado, TipoLocal = WebService.Assinatura.Certificado.Local.CurrentUser });
         }
 
