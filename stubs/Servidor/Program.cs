@@ -64,7 +64,10 @@ foreach (var impressora in Consulta("SELECT nome, porta FROM impressoras"))
             using var cliente = await escuta.AcceptTcpClientAsync();
             var dados = new MemoryStream();
             await cliente.GetStream().CopyToAsync(dados);
-            File.WriteAllBytes(Path.Combine(pastaImpressora, n.ToString("D6") + ".prn"), dados.ToArray());
+            // Written under another name and then renamed, so a reader never sees a half-written job.
+            var arquivo = Path.Combine(pastaImpressora, n.ToString("D6"));
+            File.WriteAllBytes(arquivo, dados.ToArray());
+            File.Move(arquivo, arquivo + ".prn");
         }
     });
 }
@@ -229,7 +232,7 @@ app.MapGet("/stub/impressoes/{impressora}", (string impressora) =>
 {
     var pastaImpressora = Path.Combine(pastaImpressoes, impressora);
     return Directory.Exists(pastaImpressora)
-        ? Results.Json(Directory.GetFiles(pastaImpressora).Order().Select(arquivo => Convert.ToBase64String(File.ReadAllBytes(arquivo))))
+        ? Results.Json(Directory.GetFiles(pastaImpressora, "*.prn").Order().Select(arquivo => Convert.ToBase64String(File.ReadAllBytes(arquivo))))
         : Results.NotFound();
 });
 // With no body, the manifest is built from the samples in amostras/ (the MDF-e, its cancel and its close).
