@@ -4,6 +4,7 @@ using CertServer.Suporte;
 using IXVINIA.Framework.PushMessage;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -72,16 +73,26 @@ namespace CertServer.Tests
             new GerenteImpressao(gestor).iniciar();
             Assert.True(Servidor.Impresso(id));
             Assert.NotNull(Servidor.UltimaImpressao("HP_LASER", antes + 1));
+
+            // Sem nome de impressora também fica com a padrão.
+            id = Servidor.Enfileira("Nota 22", null, 0, 0, Convert.ToBase64String(Encoding.ASCII.GetBytes(Pdf)));
+            new GerenteImpressao(gestor).iniciar();
+            Assert.True(Servidor.Impresso(id));
+            Assert.NotNull(Servidor.UltimaImpressao("HP_LASER", antes + 2));
         }
 
         [Fact]
-        public void ImpressaoComBase64InvalidoTambemEMarcada()
+        public void ImpressaoComBase64InvalidoTambemEMarcadaEAFalhaVaiParaOLog()
         {
+            string pasta = Path.Combine(Path.GetTempPath(), "logimpressao" + Guid.NewGuid().ToString("N"));
+            gestor.log = new LogFile(pasta);
             int antes = Servidor.Recebidos("HP_LASER");
             long id = Servidor.Enfileira("Nota 30", "HP_LASER", 0, 0, "isto não é base64");
             new GerenteImpressao(gestor).iniciar();
             Assert.True(Servidor.Impresso(id));
             Assert.Equal(antes, Servidor.Recebidos("HP_LASER"));
+            gestor.log.fechar();
+            Assert.Contains("FALHA [GerenteImpressao.iniciar] System.FormatException", File.ReadAllText(Directory.GetFiles(pasta)[0]));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using IXVINIA.Framework.PushMessage;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
+using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Text;
@@ -191,10 +192,22 @@ namespace CertServer.Tests
         }
 
         [Fact]
+        public void HandlerComOHubCaidoNaoLancaEAnotaAFalha()
+        {
+            // Sem conexão com o hub, o retorno e a mensagem de erro falham os dois.
+            new ClientPushMessage().ConsultaManifesto(Manifesto("MDFe" + NovaChave(), null));
+            Assert.Contains("Falha ao enviar a mensagem de retorno ao hub", ObLogExecucao.GetMessage());
+        }
+
+        [Fact]
         public void ClientesSoapDoServicoDeRecepcao()
         {
             const string endereco = "https://mdfe-homologacao.svrs.rs.gov.br/ws/MDFerecepcao/MDFeRecepcao.asmx";
             Assert.Equal(endereco, new GerenteWS().ObterConsultaCadastro(endereco).Url);
+            GerenteWS.AssinaManifesto("<MDFe/>");
+            int registrados = ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length;
+            Assert.Equal("<MDFe/>", GerenteWS.AssinaManifesto("<MDFe/>"));
+            Assert.Equal(registrados, ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length);
 
             var transporte = new HttpsTransportBindingElement { RequireClientCertificate = true };
             var binding = new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap12, Encoding.UTF8), transporte);

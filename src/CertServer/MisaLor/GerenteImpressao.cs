@@ -41,10 +41,11 @@ namespace CertServer.MisaLor
                 }
                 
             }
-            catch (Exception) {
-                // Reached when fetching or printing throws; the job is still marked, so a failing
-                // job is not picked up again. If the fetch itself threw, impressao is still null
-                // here.
+            catch (Exception erro) {
+                // Reached when fetching or printing throws; the failure goes to the log and the job
+                // is still marked, so a failing job is not picked up again. If the fetch itself
+                // threw, impressao is still null here.
+                gestor.log.write("FALHA [GerenteImpressao.iniciar]", erro);
                 provedor.MarcaImpresso(gestor, impressao);
             }
 
@@ -108,8 +109,9 @@ namespace CertServer.MisaLor
                 var pdfViewer = new PdfViewer();
                 pdfViewer.LoadDocument(output);
                 var printSettings = new PrinterSettings();
-                // Names of three characters or fewer leave PrinterSettings on its default printer.
-                if (ips.Impressora.Length > 3)
+                // Names of three characters or fewer, or no name, leave PrinterSettings on its
+                // default printer.
+                if (ips.Impressora?.Length > 3)
                     printSettings.PrinterName = ips.Impressora;
                 printSettings.PrintToFile = false;
                 PdfPrinterSettings pdfPrinterSettings  = new PdfPrinterSettings(printSettings);

@@ -11,8 +11,9 @@ namespace CertServer.WebService
         public static string AssinaManifesto(string xml)
         {
             // The callback is combined with any already registered rather than replacing it, and
-            // the setting is process wide for every HTTPS call, so each call adds another entry.
-            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(AllwaysGoodCertificate));
+            // the setting is process wide for every HTTPS call; an entry left by an earlier call is
+            // removed first, so it is registered once however often this runs.
+            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(Delegate.Remove(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(AllwaysGoodCertificate)), new RemoteCertificateValidationCallback(AllwaysGoodCertificate));
 
 
             return xml;

@@ -96,11 +96,11 @@ namespace CertServer.WebService.Assinatura
 
             var fcollection = x509Col.Find(X509FindType.FindByTimeValid,
                 DateTime.Now, false);
-            var scollection = x509Col.Find(X509FindType.FindByKeyUsage,
+            var scollection = fcollection.Find(X509FindType.FindByKeyUsage,
                 X509KeyUsageFlags.DigitalSignature, false);
 
-            // The dialog lists only certificates whose key usage includes DigitalSignature, and
-            // the user can pick only one.
+            // The dialog lists only certificates valid now whose key usage includes
+            // DigitalSignature, and the user can pick only one.
             var collection =
                 X509Certificate2UI.SelectFromCollection(scollection,
                     "Certificado(s) Digital(is) disponível(is)",

@@ -290,6 +290,7 @@ namespace CertServer.WebService.Conexao
 
                 loResponseStreamReader = new StreamReader(loResponseStream);
                 resp = loResponseStreamReader.ReadToEnd();
+                Resposta = resp;
                 // Closing the response frees its connection; without it (seen under Mono) the third
                 // call waits for one of the two connections a host gets and times out.
                 loWebResponse.Close();
@@ -473,8 +474,9 @@ namespace CertServer.WebService.Conexao
 
         public void limpaParametros()
         {
-            // Only the query string is cleared; the dictionary and postData keep the old values.
             outgoingQueryString.Clear();
+            param.Clear();
+            postData = string.Empty;
         }
 
         /// <summary>

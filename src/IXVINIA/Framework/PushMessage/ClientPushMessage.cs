@@ -27,6 +27,7 @@ namespace IXVINIA.Framework.PushMessage
         private IHubProxy applicationHubProxy;
         public static Thread ThreadPS;
         private List<string> _connections = new List<string>();
+        private readonly object reconexao = new object();
         private string EnderecoUrlApi { get { return Parametros.parametros.EnderecoAPI + "Api/"; } }
         public void InicializaHub()
         {
@@ -153,6 +154,7 @@ namespace IXVINIA.Framework.PushMessage
                 LogFile log = new LogFile(Parametros.EnderecoLog);
                 WsConexaoSefaz ws = new WsConexaoSefaz(log, this);
                 ws.CancelaManifesto(ob);
+                log.fechar();
             }
             catch (Exception e)
             {
@@ -166,6 +168,7 @@ namespace IXVINIA.Framework.PushMessage
                 LogFile log = new LogFile(Parametros.EnderecoLog);
                 WsConexaoSefaz ws = new WsConexaoSefaz(log, this);
                 ws.EncerraManifesto(ob);
+                log.fechar();
             }
             catch (Exception e)
             {
@@ -179,6 +182,7 @@ namespace IXVINIA.Framework.PushMessage
                 LogFile log = new LogFile(Parametros.EnderecoLog);
                 WsConexaoSefaz ws = new WsConexaoSefaz(log, this);
                 ws.ConsultaManifesto(ob);
+                log.fechar();
             }
             catch (Exception e)
             {
@@ -208,7 +212,16 @@ namespace IXVINIA.Framework.PushMessage
             catch (Exception e)
             {
                 //caso falhe o envio de mensgem de retorno
-                applicationHubProxy.Invoke("EnviaMensagemRetorno", e.Message, false).Wait();
+                try
+                {
+                    applicationHubProxy.Invoke("EnviaMensagemRetorno", e.Message, false).Wait();
+                }
+                catch (Exception erro)
+                {
+                    // Com a conexão caída a nova tentativa falha também: fica no log de execução em
+                    // vez de sair do handler na thread da interface.
+                    ObLogExecucao.AddMessage("Falha ao enviar a mensagem de retorno ao hub: " + erro.GetBaseException().Message);
+                }
             }
         }
 
@@ -316,16 +329,26 @@ namespace IXVINIA.Framework.PushMessage
 
         /// <summary>
         /// Disposes the current connection and builds a new one straight away; this is the single
-        /// reconnect path for the watchdog and the event handlers.
+        /// reconnect path for the watchdog and the event handlers. Only one thread reconnects at a
+        /// time: a call made while another thread is reconnecting returns at once.
         /// </summary>
         public void desconectar()
         {
-            if (hubConnection != null)
+            if (!Monitor.TryEnter(reconexao))
+                return;
+            try
             {
-                hubConnection.Dispose();
-                _connections.Clear();
+                if (hubConnection != null)
+                {
+                    hubConnection.Dispose();
+                    _connections.Clear();
+                }
+                InicializaHub();
             }
-            InicializaHub();
+            finally
+            {
+                Monitor.Exit(reconexao);
+            }
         }
 
         public void ExitConect()
