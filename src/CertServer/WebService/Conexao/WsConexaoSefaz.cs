@@ -70,14 +70,11 @@ namespace CertServer.WebService.Conexao
                     throw new Exception("O Nome do certificado está em branco ");
                 }
                 var endereco = DefineEndereco(ob.TipoAmbiente);
-                // This instance is built from the configured certificate name, not the one in the
-                // request, and is not used afterwards.
-                Suporte.Cortes J = new Suporte.Cortes(CertServer.Suporte.Parametros.parametros.NomeCertificado);
 
 
                 var cert = new Certificado();
                 cert.Nome = _ob.NomeCertificado;
-                cert.TipoLocal = (CertServer.WebService.Assinatura.Certificado.Local)CertServer.Suporte.Parametros.parametros.LocalCertificado;
+                cert.TipoLocal = CertServer.Suporte.Parametros.parametros.LocalCertificado;
                 xCertificado = CertificadoX509.ObterCertificadoX509(cert);
 
                 // monta xml da operação
@@ -113,19 +110,18 @@ namespace CertServer.WebService.Conexao
                 {
                     throw new Exception("É necessário preencher o Nome do Ceritificado");
                 }
-                Suporte.Cortes J = new Suporte.Cortes(_ob.NomeCertificado);
 
                 var cert = new Certificado();
                 cert.Nome = _ob.NomeCertificado;
-                cert.TipoLocal = (CertServer.WebService.Assinatura.Certificado.Local)CertServer.Suporte.Parametros.parametros.LocalCertificado;
+                cert.TipoLocal = CertServer.Suporte.Parametros.parametros.LocalCertificado;
                 // Accents are removed before signing; changing the text after AssinarXml would
                 // invalidate the signature.
                 ob.xmlManifesto = RemoveAcentos(ob.xmlManifesto);
                 xCertificado = CertificadoX509.ObterCertificadoX509(cert);
 
-                var x = new AssinadorArquivoXml(xCertificado, ob);
+                var assinador = new AssinadorArquivoXml(xCertificado, ob);
 
-                x.AssinarXml();
+                assinador.AssinarXml();
 
 
                 // The XML declaration is dropped because the document is embedded inside the SOAP
@@ -162,14 +158,14 @@ namespace CertServer.WebService.Conexao
                 }
                 var cert = new Certificado();
                 cert.Nome = _ob.NomeCertificado;
-                cert.TipoLocal = (CertServer.WebService.Assinatura.Certificado.Local)CertServer.Suporte.Parametros.parametros.LocalCertificado;
+                cert.TipoLocal = CertServer.Suporte.Parametros.parametros.LocalCertificado;
                 ob.xmlManifesto = RemoveAcentos(ob.xmlManifesto);
                 xCertificado = CertificadoX509.ObterCertificadoX509(cert);
 
 
-                var x = new AssinadorArquivoXml(xCertificado, ob);
+                var assinador = new AssinadorArquivoXml(xCertificado, ob);
 
-                x.AssinarXml();
+                assinador.AssinarXml();
 
                 var resultado = executaOperacao(DefineEndereco(ob.TipoAmbiente) + "/ws/MDFeRecepcaoEvento/MDFeRecepcaoEvento.asmx", ob.xmlManifesto, "MDFeRecepcaoEvento", true);
 
@@ -200,15 +196,15 @@ namespace CertServer.WebService.Conexao
                 }
                 var cert = new Certificado();
                 cert.Nome = _ob.NomeCertificado;
-                cert.TipoLocal = (CertServer.WebService.Assinatura.Certificado.Local)CertServer.Suporte.Parametros.parametros.LocalCertificado;
+                cert.TipoLocal = CertServer.Suporte.Parametros.parametros.LocalCertificado;
 
                 ob.xmlManifesto = RemoveAcentos(ob.xmlManifesto);
                 xCertificado = CertificadoX509.ObterCertificadoX509(cert);
 
 
-                var x = new AssinadorArquivoXml(xCertificado, ob);
+                var assinador = new AssinadorArquivoXml(xCertificado, ob);
 
-                x.AssinarXml();
+                assinador.AssinarXml();
 
                 // Cancellation and closing both go to the same event service; which one applies is
                 // decided by the event inside the signed XML.
@@ -253,17 +249,14 @@ namespace CertServer.WebService.Conexao
                 var xmlSoap = GeraPacoteSoap(Envio, Convert.ToString(ob.UfEnvio), ob.versao, ns, Assincrono);
 
                 Uri urlAddress = new Uri(endereco);
-                WebRequest req = WebRequest.Create(urlAddress);
-                HttpWebRequest webRequest = (HttpWebRequest)req;
+                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(urlAddress);
                 System.Text.Encoding encoding = System.Text.Encoding.UTF8;
 
-                int _iTamanho;
                 Stream loRequestStream;
                 StreamWriter loRequestStreamWriter;
                 WebResponse loWebResponse;
                 Stream loResponseStream;
                 StreamReader loResponseStreamReader;
-                _iTamanho = xmlSoap.Length;
                 // ContentLength is counted in UTF-8 bytes, not characters; for text with non-ASCII
                 // characters the two differ.
                 webRequest.ContentLength = encoding.GetBytes(xmlSoap).Length;
@@ -305,7 +298,7 @@ namespace CertServer.WebService.Conexao
                     {
                         // The error body is read and discarded; the original exception is then
                         // rethrown unchanged.
-                        var res = reader.ReadToEnd();
+                        reader.ReadToEnd();
                     }
                 }
 
@@ -317,30 +310,30 @@ namespace CertServer.WebService.Conexao
         {
             var rec = new RespostaRecepcaoLote(ob.IdManifesto);
             rec.IdOperacao = IdOperacao;
-            Suporte.Cortes D = new Suporte.Cortes(mensagem);
-            rec.tpAmb = D.ExtraiDadoTag("tpAmb");
-            rec.cUF = D.ExtraiDadoTag("cUF");
-            rec.cStat = D.ExtraiDadoTag("cStat");
-            rec.xMotivo = D.ExtraiDadoTag("xMotivo");
-            rec.nRec = D.ExtraiDadoTag("nRec");
-            rec.dhRecbto = D.ExtraiDadoTag("dhRecbto");
-            rec.tMed = D.ExtraiDadoTag("tMed");
+            Suporte.Cortes retorno = new Suporte.Cortes(mensagem);
+            rec.tpAmb = retorno.ExtraiDadoTag("tpAmb");
+            rec.cUF = retorno.ExtraiDadoTag("cUF");
+            rec.cStat = retorno.ExtraiDadoTag("cStat");
+            rec.xMotivo = retorno.ExtraiDadoTag("xMotivo");
+            rec.nRec = retorno.ExtraiDadoTag("nRec");
+            rec.dhRecbto = retorno.ExtraiDadoTag("dhRecbto");
+            rec.tMed = retorno.ExtraiDadoTag("tMed");
 
             // infProt exists only when the reply holds a protocol; without it rec.infProt stays
             // null.
-            var infProtXML = D.ExtraiDadoTag("infProt");
+            var infProtXML = retorno.ExtraiDadoTag("infProt");
             if (infProtXML.Length > 0)
             {
-                Suporte.Cortes K = new Suporte.Cortes(infProtXML);
+                Suporte.Cortes protocolo = new Suporte.Cortes(infProtXML);
                 rec.infProt = new RespostainfProt();
-                rec.infProt.tpAmb = K.ExtraiDadoTag("tpAmb");
-                rec.infProt.verAplic = K.ExtraiDadoTag("verAplic");
-                rec.infProt.chMDFe = K.ExtraiDadoTag("chMDFe");
-                rec.infProt.dhRecbto = K.ExtraiDadoTag("dhRecbto");
-                rec.infProt.digVal = K.ExtraiDadoTag("digVal");
-                rec.infProt.cStat = K.ExtraiDadoTag("cStat");
-                rec.infProt.xMotivo = K.ExtraiDadoTag("xMotivo");
-                rec.infProt.nProt = K.ExtraiDadoTag("nProt");
+                rec.infProt.tpAmb = protocolo.ExtraiDadoTag("tpAmb");
+                rec.infProt.verAplic = protocolo.ExtraiDadoTag("verAplic");
+                rec.infProt.chMDFe = protocolo.ExtraiDadoTag("chMDFe");
+                rec.infProt.dhRecbto = protocolo.ExtraiDadoTag("dhRecbto");
+                rec.infProt.digVal = protocolo.ExtraiDadoTag("digVal");
+                rec.infProt.cStat = protocolo.ExtraiDadoTag("cStat");
+                rec.infProt.xMotivo = protocolo.ExtraiDadoTag("xMotivo");
+                rec.infProt.nProt = protocolo.ExtraiDadoTag("nProt");
             }
 
             return rec;
@@ -445,9 +438,6 @@ namespace CertServer.WebService.Conexao
             {
 
                 string valorComprimido = CompactarXmlEmGZipBase64(xml);
-                // The decompressed value is not used; the envelope carries only the compressed
-                // text.
-                string valorDescomprimido = DecompressFromBase64(valorComprimido);
                 StringBuilder sSOAP = new StringBuilder();
                 sSOAP.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                 sSOAP.Append("<soap12:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\">");
