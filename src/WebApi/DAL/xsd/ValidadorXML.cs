@@ -16,23 +16,23 @@ namespace WebApi.DAL.xsd
             try
             {
                 xml = xml.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "");
-                string xsdMDFe = string.Format("CertServer.Suporte.xsd.mdfe_v3.00.xsd");
-                string xsdEnviMDFe = string.Format("CertServer.Suporte.xsd.enviMDFe_v300.xsd");
-                string xsdMdfeTiposBasico = string.Format("CertServer.Suporte.xsd.mdfeTiposBasico_v3.00.xsd");
-                string xsdTiposGeralMDFe = string.Format("CertServer.Suporte.xsd.tiposGeralMDFe_v3.00.xsd");
-                string xsdXmldsigCoreSchema_a = string.Format("CertServer.Suporte.xsd.xmldsig-core-schema_v1.01.xsd");
+                string xsdMDFe = "CertServer.Suporte.xsd.mdfe_v3.00.xsd";
+                string xsdEnviMDFe = "CertServer.Suporte.xsd.enviMDFe_v300.xsd";
+                string xsdMdfeTiposBasico = "CertServer.Suporte.xsd.mdfeTiposBasico_v3.00.xsd";
+                string xsdTiposGeralMDFe = "CertServer.Suporte.xsd.tiposGeralMDFe_v3.00.xsd";
+                string xsdXmldsigCoreSchema = "CertServer.Suporte.xsd.xmldsig-core-schema_v1.01.xsd";
 
                 System.IO.Stream xsdMDFeStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(xsdMDFe);
                 System.IO.Stream xsdEnviMDFeStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(xsdEnviMDFe);
                 System.IO.Stream xsdMdfeTiposBasicoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(xsdMdfeTiposBasico);
                 System.IO.Stream xsdTiposGeralMDFeStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(xsdTiposGeralMDFe);
-                System.IO.Stream xsdXmldsigCoreSchema_aStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(xsdXmldsigCoreSchema_a);
+                System.IO.Stream xsdXmldsigCoreSchemaStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(xsdXmldsigCoreSchema);
 
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.Schemas.Add(null, XmlReader.Create(xsdEnviMDFeStream));
                 settings.Schemas.Add(null, XmlReader.Create(xsdMdfeTiposBasicoStream));
                 settings.Schemas.Add(null, XmlReader.Create(xsdTiposGeralMDFeStream));
-                settings.Schemas.Add(null, XmlReader.Create(xsdXmldsigCoreSchema_aStream));
+                settings.Schemas.Add(null, XmlReader.Create(xsdXmldsigCoreSchemaStream));
                 settings.Schemas.Add(null, XmlReader.Create(xsdMDFeStream));
 
                 settings.ValidationType = ValidationType.Schema;
@@ -45,8 +45,7 @@ namespace WebApi.DAL.xsd
 
                 if (isFalhaValidacao)
                 {
-                    string _almMsgError = MsgFalhaValidacao;
-                    MsgFalhaValidacao = "Falha nos dados do cupom: " + _almMsgError;
+                    MsgFalhaValidacao = "Falha nos dados do cupom: " + MsgFalhaValidacao;
                 }
             }
             catch (Exception ex)
