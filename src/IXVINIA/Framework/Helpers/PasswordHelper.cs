@@ -14,9 +14,9 @@ namespace IXVINIA.Framework.Helpers
             byte[] resultArray;
             var utf8Encoding = new UTF8Encoding();
             var mD5CryptoServiceProvider = new MD5CryptoServiceProvider();
-            var array = mD5CryptoServiceProvider.ComputeHash(utf8Encoding.GetBytes(Key));
+            var chave = mD5CryptoServiceProvider.ComputeHash(utf8Encoding.GetBytes(Key));
             var tripleDESCryptoServiceProvider = new TripleDESCryptoServiceProvider();
-            tripleDESCryptoServiceProvider.Key = array;
+            tripleDESCryptoServiceProvider.Key = chave;
             tripleDESCryptoServiceProvider.Mode = CipherMode.ECB;
             tripleDESCryptoServiceProvider.Padding = PaddingMode.PKCS7;
             var bytes = utf8Encoding.GetBytes(senha);
@@ -40,17 +40,17 @@ namespace IXVINIA.Framework.Helpers
             byte[] bytes;
             var utf8Encoding = new UTF8Encoding();
             var mD5CryptoServiceProvider = new MD5CryptoServiceProvider();
-            var array = mD5CryptoServiceProvider.ComputeHash(utf8Encoding.GetBytes(Key));
+            var chave = mD5CryptoServiceProvider.ComputeHash(utf8Encoding.GetBytes(Key));
             var tripleDESCryptoServiceProvider = new TripleDESCryptoServiceProvider();
-            tripleDESCryptoServiceProvider.Key = array;
+            tripleDESCryptoServiceProvider.Key = chave;
             tripleDESCryptoServiceProvider.Mode = CipherMode.ECB;
             tripleDESCryptoServiceProvider.Padding = PaddingMode.PKCS7;
-            var array2 = Convert.FromBase64String(senhaCriptografada);
+            var bytesCriptografados = Convert.FromBase64String(senhaCriptografada);
 
             try
             {
                 var cryptoTransform = tripleDESCryptoServiceProvider.CreateDecryptor();
-                bytes = cryptoTransform.TransformFinalBlock(array2, 0, array2.Length);
+                bytes = cryptoTransform.TransformFinalBlock(bytesCriptografados, 0, bytesCriptografados.Length);
             }
             finally
             {
