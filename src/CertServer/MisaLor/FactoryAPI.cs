@@ -119,7 +119,7 @@ namespace CertServer.MisaLor
                     int bufferSize = 1024;
                     Byte[] buffer = new Byte[bufferSize];
 
-                    int postoaplicado = 0;
+                    int deslocamento = 0;
                     int count = 0;
                     int totalbytes = 0;
                     while (bufferSize > 0)
@@ -129,7 +129,7 @@ namespace CertServer.MisaLor
                         {
                             // A read error is treated as end of stream, so a broken reply is kept
                             // as truncated text instead of failing.
-                            count = objResultado.Read(buffer, postoaplicado, bufferSize);
+                            count = objResultado.Read(buffer, deslocamento, bufferSize);
                         }
                         catch (Exception)
                         {

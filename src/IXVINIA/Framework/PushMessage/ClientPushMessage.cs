@@ -248,7 +248,7 @@ namespace IXVINIA.Framework.PushMessage
             {
                 using (var client = NewHttpClient())
                 {
-                    var result = new
+                    var credenciais = new
                     {
                         UserName = Parametros.parametros.Usuario,
                         Password = Parametros.parametros.Senha,
@@ -259,21 +259,21 @@ namespace IXVINIA.Framework.PushMessage
                     // Takes the CNPJ from the first comma-separated part of the certificate name,
                     // after its first colon. Example: "CN=ACME:12345678000190,OU=X" gives
                     // "12345678000190". With no colon the whole first part is used.
-                    var parCNPJ = result.NomeCertificado.Split(',');
+                    var parCNPJ = credenciais.NomeCertificado.Split(',');
                     string UrlRequestApi = EnderecoUrlApi;
                     string CNPJCertServer = parCNPJ[0].Substring(parCNPJ[0].IndexOf(':') + 1);
-                    var productValues = new List<KeyValuePair<string, string>>() {
+                    var valoresFormulario = new List<KeyValuePair<string, string>>() {
                     new KeyValuePair<string, string>("grant_type", "password"),
-                    new KeyValuePair<string, string>("username", result.UserName),
-                    new KeyValuePair<string, string>("password", result.Password),
-                    new KeyValuePair<string, string>("companyId", (result.IdEmpresa == 0 ? 1 : result.IdEmpresa).ToString()),
-                    new KeyValuePair<string, string>("urlConexaoApi", result.UrlConexaoApi ?? UrlRequestApi),
+                    new KeyValuePair<string, string>("username", credenciais.UserName),
+                    new KeyValuePair<string, string>("password", credenciais.Password),
+                    new KeyValuePair<string, string>("companyId", (credenciais.IdEmpresa == 0 ? 1 : credenciais.IdEmpresa).ToString()),
+                    new KeyValuePair<string, string>("urlConexaoApi", credenciais.UrlConexaoApi ?? UrlRequestApi),
                     new KeyValuePair<string, string>("CNPJCertServer",CNPJCertServer),
                     new KeyValuePair<string, string>("versao", "1.8.2"),
                     new KeyValuePair<string, string>("origem", "CertServer"),
                     };
 
-                    var encodedContent = new FormUrlEncodedContent(productValues);
+                    var encodedContent = new FormUrlEncodedContent(valoresFormulario);
                     // The token request is made synchronously by blocking on Result; the relative
                     // "token" path resolves against the Api/ base address.
                     var response = client.PostAsync("token", encodedContent).Result;
