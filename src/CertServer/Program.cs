@@ -30,7 +30,7 @@ namespace CertServer
             else
             {
                 // Created for its constructor's side effects; the instance itself is not kept.
-                Parametros config = new Parametros();
+                new Parametros();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new Interface.FormPrincipal());

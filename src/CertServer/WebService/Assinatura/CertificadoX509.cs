@@ -82,7 +82,6 @@ namespace CertServer.WebService.Assinatura
         {
             X509Certificate2 certPFX = null;
 
-            var cert = new X509Certificate2();
             var store =
                 new X509Store("MY",
                     local == Certificado.Local.CurrentUser
@@ -110,8 +109,7 @@ namespace CertServer.WebService.Assinatura
 
             if (collection.Count > 0)
             {
-                cert = collection[0];
-                certPFX = cert;
+                certPFX = collection[0];
             }
 
             // Returns null when the user cancels the dialog or selects nothing.
