@@ -144,11 +144,11 @@ namespace CertServer.WebService
             keyInfo.AddClause(new KeyInfoX509Data(certificado));
             signedXml.KeyInfo = keyInfo;
 
-            var ass = signedXml.GetXml();
+            var assinatura = signedXml.GetXml();
 
             // The Signature is appended as the last child of the root element, not inside the
             // referenced element.
-            xmlDocument.DocumentElement.AppendChild(xmlDocument.ImportNode(ass, true));
+            xmlDocument.DocumentElement.AppendChild(xmlDocument.ImportNode(assinatura, true));
 
             return xmlDocument.OuterXml;
         }
