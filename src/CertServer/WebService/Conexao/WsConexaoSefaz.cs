@@ -242,7 +242,7 @@ namespace CertServer.WebService.Conexao
         {
             try
             {
-                ServicePointManager.CertificatePolicy = new MyPolicy();
+                ServicePointManager.CertificatePolicy = new PoliticaCertificado();
                 string resp = string.Empty;
                 // Reads the fields ob and xCertificado, so one of the public operations must run
                 // first to set them.
@@ -478,14 +478,14 @@ namespace CertServer.WebService.Conexao
             return Resposta;
         }
 
-        public class MyPolicy : ICertificatePolicy
+        public class PoliticaCertificado : ICertificatePolicy
         {
             public bool CheckValidationResult(ServicePoint srvPoint, X509Certificate certificate, WebRequest request, int certificateProblem)
             {
                 // Accepts the server certificate only when no certificate problem is reported.
                 return certificateProblem == 0;
             } // end CheckValidationResult
-        } // class MyPolicy
+        } // class PoliticaCertificado
 
     }
 
